@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace CastScreen.Windows;
+
+public partial class App : Application
+{
+}

@@ -1,0 +1,3 @@
+namespace CastScreen.Windows;
+
+public enum CastMode { Mirror, Extend, Window }
