@@ -74,9 +74,9 @@ public partial class MainWindow : Window
     {
         if (DeviceBox.SelectedIndex < 0) return;
         if (DeviceBox.Items[DeviceBox.SelectedIndex] is not string item) return;
-        // The list holds plain strings, so the device is found again by searching the row text for
-        // an address; an address that is a prefix of another can match the wrong row.
-        var device = _devices.Values.FirstOrDefault(d => item.Contains(d.Address));
+        // The list holds plain strings, so the device is found again by the row's address field,
+        // the second from the end.
+        var device = _devices.Values.FirstOrDefault(d => item.Split("   ")[^2] == d.Address);
         if (device != null) HostBox.Text = device.Address;
     }
 
@@ -174,9 +174,9 @@ public partial class MainWindow : Window
         var port = 8555;
         var colon = raw.LastIndexOf(':');
         // Only a numeric suffix after the last colon is taken as a port, so "host:abc" stays whole
-        // as the host, and colon > 0 leaves a leading colon alone. An IPv6 literal without a port
-        // would lose its last group.
-        if (colon > 0 && int.TryParse(raw[(colon + 1)..], out var p)) { host = raw[..colon]; port = p; }
+        // as the host, and colon > 0 leaves a leading colon alone. An address with more colons is
+        // IPv6 and has a port only when written [v6]:port.
+        if (colon > 0 && (raw.IndexOf(':') == colon || raw[colon - 1] == ']') && int.TryParse(raw[(colon + 1)..], out var p)) { host = raw[..colon]; port = p; }
 
         if (SourceBox.SelectedItem is not SourceItem picked)
         {
@@ -227,10 +227,10 @@ public partial class MainWindow : Window
             origX: ox, origY: oy, origW: w, origH: h, windowHandle: windowHandle);
         _session.Log += AppendLog;
         // StateChanged may come from a worker thread, so UI updates are marshalled. Only the
-        // stopped case is handled here; _session itself is not cleared.
+        // stopped case is handled here, the same way as the stop button.
         _session.StateChanged += running => Dispatcher.Invoke(() =>
         {
-            if (!running) { SetStatus("未投屏", "", false); StartButton.Content = "开始投屏"; UpdateHint(); }
+            if (!running) StopSession();
         });
         _session.Start();
         SetStatus("投屏中", $"{host}:{port} · {modeName}", true);
