@@ -71,7 +71,6 @@ public sealed class CastSession(string host, int port, int width, int height, in
 
     private void SendVideo()
     {
-        var clock = Stopwatch.StartNew();
         while (!Ended)
         {
             if (windowHandle != IntPtr.Zero && !Native.IsWindow(windowHandle))
@@ -79,12 +78,12 @@ public sealed class CastSession(string host, int port, int width, int height, in
                 End("所选窗口已关闭，投屏结束");
                 return;
             }
-            var frameStart = clock.Elapsed;
+            var frame = Stopwatch.StartNew();
             var jpeg = CaptureJpeg();
             Send('V', jpeg);
-            // At most MaxFps frames a second, and no faster than the bit rate carries them.
-            var wait = TimeSpan.FromSeconds(Math.Max(1.0 / MaxFps, jpeg.Length * 8.0 / bitrate)) - (clock.Elapsed - frameStart);
-            if (wait > TimeSpan.Zero) Thread.Sleep(wait);
+            // At most MaxFps frames a second, and after each frame the time the bit rate needs to carry it.
+            var wait = Math.Max(1.0 / MaxFps - frame.Elapsed.TotalSeconds, jpeg.Length * 8.0 / bitrate);
+            if (wait > 0) Thread.Sleep(TimeSpan.FromSeconds(wait));
         }
     }
 
