@@ -19,9 +19,8 @@ public static class Pcm16
         var sampleRate = fmt.SampleRate;
         var bytesPerSample = fmt.BitsPerSample / 8;
         if (channels <= 0 || bytesPerSample <= 0) return Array.Empty<byte>();
-        var dataBytes = bytes;
         // A trailing partial frame is dropped; 10 bytes of float stereo gives 1 frame.
-        var frames = dataBytes / (bytesPerSample * channels);
+        var frames = bytes / (bytesPerSample * channels);
         if (frames <= 0) return Array.Empty<byte>();
 
         // 先转成 float 立体声 [L,R,L,R...]
