@@ -24,7 +24,7 @@ public static class Pcm16
         if (frames <= 0) return Array.Empty<byte>();
 
         // 先转成 float 立体声 [L,R,L,R...]
-        var f = new float[frames * 2];
+        var stereo = new float[frames * 2];
         var isFloat = fmt.Encoding == WaveFormatEncoding.IeeeFloat;
         for (var i = 0; i < frames; i++)
         {
@@ -39,7 +39,7 @@ public static class Pcm16
             }
             // Mono is copied to both sides.
             if (channels == 1) r = l;
-            f[i * 2] = l; f[i * 2 + 1] = r;
+            stereo[i * 2] = l; stereo[i * 2 + 1] = r;
         }
 
         // Output length scales by rate; 441 frames at 44100 Hz gives 480 frames at 48000 Hz.
@@ -59,7 +59,7 @@ public static class Pcm16
             var t = srcPos - i0;
             for (var c = 0; c < 2; c++)
             {
-                var v = f[i0 * 2 + c] * (1 - t) + f[i1 * 2 + c] * t;
+                var v = stereo[i0 * 2 + c] * (1 - t) + stereo[i1 * 2 + c] * t;
                 // Clamping keeps float input above full scale from wrapping when cast to short.
                 var s = (short)Math.Clamp((float)v * 32767f, -32768f, 32767f);
                 var o = i * 4 + c * 2;
